@@ -1,0 +1,11 @@
+namespace ValheimManager.Core;
+
+/// <summary>
+/// Everything needed to start the server process.
+/// </summary>
+public sealed record LaunchRequest(
+    string Executable,
+    string WorkingDirectory,
+    List<string> Arguments,
+    string RuntimeDirectory,
+    string LogPath);

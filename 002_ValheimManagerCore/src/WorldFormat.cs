@@ -104,4 +104,4 @@ public sealed record WorldMetadata(int Version, string Name, string Seed, int Se
         unchecked{int hash1=5381,hash2=5381;for(int i=0;i<text.Length;i+=2){hash1=((hash1<<5)+hash1)^text[i];if(i+1<text.Length)hash2=((hash2<<5)+hash2)^text[i+1];}return hash1+hash2*1566083941;}
     }
 }
-public enum CheckFrequency { Manual, Daily, Weekly }
+public enum CheckFrequency { Disabled, Daily, Weekly }

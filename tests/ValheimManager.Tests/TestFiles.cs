@@ -15,6 +15,11 @@ public sealed class TempFolder : IDisposable
 /// <summary>Writes save files in the formats that WorldMapReader defines.</summary>
 public static class TestFiles
 {
+    /// <summary>The SteamCMD stand-in in stubs/; tests that set its build share the SteamCMD collection.</summary>
+    public static string SteamCmd { get; } = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/steamcmd"));
+
+    public static void PublishBuild(string build) => Environment.SetEnvironmentVariable("STEAMCMD_STUB_BUILD", build);
+
     /// <summary>A format-41 .db with one generated zone at the origin and the given locations.</summary>
     public static byte[] Database((int Hash, float X, float Z)[] locations, bool global = true, byte[]? trailing = null)
     {

@@ -25,8 +25,9 @@ public sealed class ServerController(ProfileStore store, string hostPath)
         Directory.CreateDirectory(runtime);
         var statePath = Path.Combine(runtime, "state.json");
         var errorPath = Path.Combine(runtime, "host-error.txt");
-        File.Delete(statePath); File.Delete(errorPath);
         var log = Path.Combine(runtime, "server.log");
+        // A fresh run starts without the last run's files, so nothing old is read as this run's.
+        foreach (var path in new[] { statePath, errorPath, log }) File.Delete(path);
         var request = new LaunchRequest(executable, p.InstallDirectory, ServerRules.Arguments(p, WindowsSecrets.Unprotect(p.ProtectedPassword), log), runtime, log);
         using var host = Process.Start(new ProcessStartInfo(hostPath) { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true })
             ?? throw new IOException("Could not start the server host.");

@@ -29,7 +29,7 @@ public sealed class ThemeEditor : StackPanel
         AutomationProperties.SetName(name,"Theme name");
         AutomationProperties.SetName(choices,"Theme preset");
         try { configuration = store.Load(); }
-        catch(Exception ex) when(ex is IOException or JsonException or UnauthorizedAccessException)
+        catch(Exception ex) when(ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException)
         {
             // Falls back to an empty configuration in memory only; themes.json stays untouched
             // until SaveTheme writes it.
@@ -82,7 +82,7 @@ public sealed class ThemeEditor : StackPanel
         Button button=new() { Content=label }; parent.Children.Add(button);
         // Only these exception types are shown as a message. Any other exception escapes the click
         // handler.
-        button.Click+=(_,_)=>{ try { action(); } catch(Exception ex) when(ex is IOException or JsonException or UnauthorizedAccessException or ArgumentException) { message.Text=ex.Message; }};
+        button.Click+=(_,_)=>{ try { action(); } catch(Exception ex) when(ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException or ArgumentException) { message.Text=ex.Message; }};
     }
     private void Fill(ThemeDefinition theme)
     {

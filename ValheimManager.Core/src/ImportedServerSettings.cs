@@ -6,4 +6,4 @@ namespace ValheimManager.Core;
 public sealed record ImportedServerSettings(ServerProfile Profile, string Password)
 {
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
-};
+}

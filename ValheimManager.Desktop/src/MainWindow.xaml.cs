@@ -224,7 +224,7 @@ public partial class MainWindow : Window
                 // A blank seed is replaced with 5 random bytes as 10 hex characters, which fits
                 // SeedInput's MaxLength of 10. The saved copy replaces the local profile so the
                 // preview uses the stored seed.
-                var saved = profile.Copy(); saved.Seed = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(5));
+                var saved = profile.Copy(); saved.Seed = RandomSeed();
                 Model.SaveProfile(saved); profile = saved; SeedInput.Text = saved.Seed;
             }
             preview = await Model.GeneratePreviewAsync(profile);

@@ -173,7 +173,7 @@ public partial class ProfileEditor : UserControl
     }
     public void SelectSection(int index) => Sections.SelectedIndex = index;
 
-private void Back_Click(object sender, RoutedEventArgs e) { step = Math.Max(0, step - 1); UpdateStep(); }
+    private void Back_Click(object sender, RoutedEventArgs e) { step = Math.Max(0, step - 1); UpdateStep(); }
     private void Next_Click(object sender, RoutedEventArgs e) { step = Math.Min(2, step + 1); UpdateStep(); }
     private void UpdateStep()
     {

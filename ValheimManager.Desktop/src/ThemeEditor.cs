@@ -128,7 +128,7 @@ public sealed class ThemeEditor : StackPanel
         if(dialog.ShowDialog(Window.GetWindow(this))!=true) return;
         // Size is checked before reading, so a file over 1,048,576 bytes is never loaded into
         // memory.
-        var info=new FileInfo(dialog.FileName); if(info.Length>1048576) throw new InvalidDataException("Theme file exceeds 1 MB.");
+        if(new FileInfo(dialog.FileName).Length>1048576) throw new InvalidDataException("Theme file exceeds 1 MB.");
         var imported=JsonSerializer.Deserialize<ThemeDefinition>(File.ReadAllText(dialog.FileName))??throw new InvalidDataException("Theme file is empty.");
         // Clearing the selection first keeps the combo box from refilling the fields over the
         // imported colours. Nothing is applied until Preview or Save.

@@ -87,5 +87,5 @@ public sealed class ThemeStore
   /// </summary>
   public void Save(ThemeConfiguration configuration){ Validate(configuration); ValheimManager.Infrastructure.ProfileStore.AtomicWrite(Path,configuration); }
   public static ThemeDefinition Selected(ThemeConfiguration configuration)
-    => (Themes.Presets.Concat(configuration.CustomThemes).Single(x=>x.Name==configuration.Selected)).Copy();
+    => Themes.Presets.Concat(configuration.CustomThemes).Single(x=>x.Name==configuration.Selected).Copy();
 }

@@ -143,8 +143,7 @@ public sealed class WorldMapView : FrameworkElement
         // Fog extends a further 32 m, half a zone, on each side, matching the 385 samples set on
         // zone corners.
         if (ShowFog && fog is not null) dc.DrawImage(fog, new(Project(-12320, 12320), Project(12320, -12320)));
-        if (data is
-    not null)
+        if (data is not null)
             foreach (var loc in data.Snapshot.Locations.Where(x => IsLocationVisible(x)))
             {
                 // Off-screen markers are skipped, which saves drawing work when zoomed in.
@@ -156,8 +155,7 @@ public sealed class WorldMapView : FrameworkElement
             }
         // Labels are drawn above all markers and reservation-tested in display order:
         // hovered or selected first, then the remaining visible locations.
-        if (data is
-    not null)
+        if (data is not null)
         {
             var occupied = new List<Rect>();
             var focused = hovered ?? selected;
@@ -177,8 +175,7 @@ public sealed class WorldMapView : FrameworkElement
     {
         var p = Project(location.X, location.Z);
         // The top 32 px are left for the help text, except for the focused label.
-        if (p.X < 0 || p.Y < 0 || (!focused && p.Y < 32) ||
-    p.X > ActualWidth || p.Y > ActualHeight)
+        if (p.X < 0 || p.Y < 0 || (!focused && p.Y < 32) || p.X > ActualWidth || p.Y > ActualHeight)
             return;
         var text = new FormattedText(MapLocationNames.Display(location.Name), CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface("Segoe UI"), 11, Themes.Brush("MapText"), VisualTreeHelper.GetDpi(this).PixelsPerDip);
         var box = new Rect(Math.Clamp(p.X + 8, 0, Math.Max(0, ActualWidth - text.Width - 10)), Math.Clamp(p.Y - 10, 32, Math.Max(32, ActualHeight - text.Height - 6)), text.Width + 10, text.Height + 6);
